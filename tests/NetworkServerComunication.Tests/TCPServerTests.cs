@@ -1,0 +1,185 @@
+using System;
+using System.Buffers.Binary;
+using System.Collections.Concurrent;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Xunit;
+
+namespace NetworkServerComunication.Tests
+{
+    // Every test that starts a server stays in this class: TCPServer keeps its clients in static fields,
+    // and xunit runs one class's tests one after another.
+    public class TCPServerTests : IDisposable
+    {
+        const int Wait = 5000;
+        readonly TCPServer server = new TCPServer();
+        readonly BlockingCollection<EndPoint> connected = new BlockingCollection<EndPoint>();
+        readonly BlockingCollection<IPEndPoint> disconnected = new BlockingCollection<IPEndPoint>();
+        readonly BlockingCollection<byte[]> received = new BlockingCollection<byte[]>();
+        readonly BlockingCollection<int> sent = new BlockingCollection<int>();
+        readonly BlockingCollection<Exception> errors = new BlockingCollection<Exception>();
+
+        public TCPServerTests()
+        {
+            var free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            server.Port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            server.OnConnect += (sender, client) => connected.Add(client);
+            server.OnDisconnect += (sender, client) => disconnected.Add(client);
+            server.OnDataReceived += (sender, data, state) => received.Add(data);
+            server.OnDataSent += (sender, bytes) => sent.Add(bytes);
+            server.OnError += (sender, ex) => errors.Add(ex);
+        }
+
+        public void Dispose()
+        {
+            server.CanListen = false;
+            server.Stop();
+        }
+
+        static T Take<T>(BlockingCollection<T> events)
+        {
+            Assert.True(events.TryTake(out T item, Wait), "the event was not raised");
+            return item;
+        }
+
+        static byte[] Bytes(string text) => Encoding.UTF8.GetBytes(text);
+
+        // Returns the connected client, or null when the connection is refused.
+        Socket TryConnect(string address)
+        {
+            var client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp) { ReceiveTimeout = Wait };
+            try
+            {
+                client.Connect(IPAddress.Parse(address), server.Port);
+                return client;
+            }
+            catch (SocketException ex) when (ex.SocketErrorCode == SocketError.ConnectionRefused)
+            {
+                client.Dispose();
+                return null;
+            }
+        }
+
+        // Listen() binds on its own thread: retry until it accepts.
+        Socket Connect(string address = "127.0.0.1")
+        {
+            var deadline = DateTime.Now.AddMilliseconds(Wait);
+            Socket client;
+            while ((client = TryConnect(address)) == null)
+            {
+                Assert.True(DateTime.Now < deadline, "the server refused the connection");
+                Thread.Sleep(20);
+            }
+            return client;
+        }
+
+        // Connects a client and waits until the server reads from it (it is then in States).
+        Socket ConnectAndGreet()
+        {
+            var client = Connect();
+            Write(client, new byte[0]);
+            Assert.Empty(Take(received));
+            return client;
+        }
+
+        static void Write(Socket client, params byte[][] frames)
+        {
+            client.Send(frames.SelectMany(frame => BitConverter.GetBytes((uint)frame.Length).Concat(frame)).ToArray());
+        }
+
+        static byte[] ReadExactly(Socket client, int count)
+        {
+            var data = new byte[count];
+            for (int read = 0; read < count; )
+            {
+                int n = client.Receive(data, read, count - read, SocketFlags.None);
+                Assert.NotEqual(0, n);
+                read += n;
+            }
+            return data;
+        }
+
+        static byte[] ReadFrame(Socket client)
+        {
+            return ReadExactly(client, (int)BinaryPrimitives.ReadUInt32LittleEndian(ReadExactly(client, 4)));
+        }
+
+        [Fact]
+        public void Connect_RaisesOnConnectWithTheClientsEndPoint()
+        {
+            server.Listen();
+            using var client = Connect();
+            Assert.Equal(client.LocalEndPoint, Take(connected));
+        }
+
+        [Fact]
+        public void Receive_DeliversFramesLongerThanTheBufferWholeAndEmptyFramesEmpty()
+        {
+            server.Listen();
+            using var client = Connect();
+            var payload = Enumerable.Range(0, 300).Select(i => (byte)i).ToArray();
+            Write(client, payload);
+            Assert.Equal(payload, Take(received));
+            Write(client, new byte[0]);
+            Assert.Empty(Take(received));
+        }
+
+        [Fact]
+        public void Send_ToTheSenderArrivesAsOneFrameAndOnDataSentCountsTheHeader()
+        {
+            server.OnDataReceived += (sender, data, state) => server.Send(state, "¡hola!");
+            server.Listen();
+            using var client = Connect();
+            Write(client, Bytes("hi"));
+            Assert.Equal(Bytes("¡hola!"), ReadFrame(client));
+            Assert.Equal(Bytes("¡hola!").Length + 4, Take(sent));
+        }
+
+        [Fact]
+        public void Broadcast_ReachesEveryClientAndNullSendsNothing()
+        {
+            server.Listen();
+            using var first = ConnectAndGreet();
+            using var second = ConnectAndGreet();
+            server.Broadcast((byte[])null);
+            server.Broadcast(new byte[] { 1, 2, 3 });
+            server.Broadcast("todos");
+            foreach (var client in new[] { first, second })
+            {
+                Assert.Equal(new byte[] { 1, 2, 3 }, ReadFrame(client));
+                Assert.Equal(Bytes("todos"), ReadFrame(client));
+            }
+        }
+
+        [Fact]
+        public void Disconnect_RaisesOnDisconnectWithTheClientsEndPoint()
+        {
+            server.Listen();
+            var client = ConnectAndGreet();
+            var endPoint = client.LocalEndPoint;
+            client.Close();
+            Assert.Equal(endPoint, Take(disconnected));
+        }
+
+        [Fact]
+        public void Listen_OnAPortAlreadyHeldRaisesOnError()
+        {
+            var holder = new TcpListener(IPAddress.Any, server.Port);
+            holder.Start();
+            try
+            {
+                server.Listen();
+                Assert.IsType<SocketException>(Take(errors));
+            }
+            finally
+            {
+                holder.Stop();
+            }
+        }
+    }
+}
