@@ -139,7 +139,8 @@ namespace NetworkServerComunication
             writer.WriteLine(System.DateTime.Now.ToString() +" - Stop()");
             writer.Flush();
             //Detiene el escuchador de conexiones y cierra las conexiones abiertas
-            foreach (Socket Client in States.Values)
+            _CanListen = false;
+            foreach (Socket Client in new ArrayList(States.Values))
             {
                 try
                 {

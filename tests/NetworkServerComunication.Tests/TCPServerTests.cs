@@ -167,6 +167,32 @@ namespace NetworkServerComunication.Tests
         }
 
         [Fact]
+        public void Stop_ClosesEveryClientAndStopsAccepting()
+        {
+            server.Listen();
+            using var first = ConnectAndGreet();
+            using var second = ConnectAndGreet();
+            server.Stop();
+            foreach (var client in new[] { first, second })
+            {
+                try
+                {
+                    Assert.Equal(0, client.Receive(new byte[1]));
+                }
+                catch (SocketException ex)
+                {
+                    Assert.Equal(SocketError.ConnectionReset, ex.SocketErrorCode);
+                }
+            }
+            var deadline = DateTime.Now.AddMilliseconds(Wait);
+            for (Socket late; (late = TryConnect("127.0.0.1")) != null; Thread.Sleep(20))
+            {
+                late.Dispose();
+                Assert.True(DateTime.Now < deadline, "the server still accepts after Stop()");
+            }
+        }
+
+        [Fact]
         public void Listen_OnAPortAlreadyHeldRaisesOnError()
         {
             var holder = new TcpListener(IPAddress.Any, server.Port);
