@@ -159,8 +159,6 @@ namespace NetworkServerComunication
         #region Server Listen Methods
         private void MainOperation()
         {
-            IPEndPoint localEndPoint = new IPEndPoint(IPAddress.Any, _Port);
-
             //Server listen socket
             Socket listener = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 
@@ -169,6 +167,7 @@ namespace NetworkServerComunication
 
             try
             {
+                IPEndPoint localEndPoint = new IPEndPoint(String.IsNullOrEmpty(_ListenAddress) ? IPAddress.Any : IPAddress.Parse(_ListenAddress), _Port);
                 listener.Bind(localEndPoint);
                 //Maximum client connection pending from server
                 listener.Listen(1);

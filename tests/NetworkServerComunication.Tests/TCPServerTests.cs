@@ -193,6 +193,18 @@ namespace NetworkServerComunication.Tests
         }
 
         [Fact]
+        public void ListenAddress_BindsOnlyThatAddressAndAnUnparsableOneRaisesOnError()
+        {
+            server.ListenAddress = "not an address";
+            server.Listen();
+            Assert.IsType<FormatException>(Take(errors));
+            server.ListenAddress = "127.0.0.1";
+            server.Listen();
+            using var client = Connect("127.0.0.1");
+            Assert.Null(TryConnect("127.0.0.2"));
+        }
+
+        [Fact]
         public void Listen_OnAPortAlreadyHeldRaisesOnError()
         {
             var holder = new TcpListener(IPAddress.Any, server.Port);
