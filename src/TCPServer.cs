@@ -238,7 +238,7 @@ namespace NetworkServerComunication
             // Start waiting for a synchronous socket to send data  
             try
             {
-                handler.BeginReceive(clientState.Buffer, 0, StateObject.BufferSize, 0, new AsyncCallback(ReadCallback), clientState);
+                handler.BeginReceive(clientState.Buffer, 0, 4, 0, new AsyncCallback(ReadCallback), clientState);
                 writer.WriteLine(System.DateTime.Now.ToString() +" - AcceptCallback() - BeginReceive");
             writer.Flush();
             }
@@ -359,7 +359,7 @@ namespace NetworkServerComunication
                 state.Buffer = new byte[1024];
                 try
                 {
-                    handler.BeginReceive(state.Buffer, 0, StateObject.BufferSize, 0,
+                    handler.BeginReceive(state.Buffer, 0, state.TransferSize == 0 ? 4 : (int)Math.Min(StateObject.BufferSize, state.TransferSize - state.ms.Length), 0,
                         new AsyncCallback(ReadCallback), state);
                     writer.WriteLine(System.DateTime.Now.ToString() +" - ReadCallback() - BeginReceive again. ");
                     writer.Flush();                                                    

@@ -130,6 +130,21 @@ namespace NetworkServerComunication.Tests
         }
 
         [Fact]
+        public void Receive_SplitsFramesWrittenInOneSendIntoSeparateMessages()
+        {
+            server.Listen();
+            using var client = Connect();
+            var frames = new[] { Bytes("one"), new byte[0], Enumerable.Repeat((byte)7, 150).ToArray(), Bytes("two") };
+            Write(client, frames);
+            foreach (var frame in frames)
+                Assert.Equal(frame, Take(received));
+            frames = Enumerable.Range(0, 200).Select(i => Bytes("m" + i)).ToArray();
+            Write(client, frames);
+            foreach (var frame in frames)
+                Assert.Equal(frame, Take(received));
+        }
+
+        [Fact]
         public void Send_ToTheSenderArrivesAsOneFrameAndOnDataSentCountsTheHeader()
         {
             server.OnDataReceived += (sender, data, state) => server.Send(state, "¡hola!");
