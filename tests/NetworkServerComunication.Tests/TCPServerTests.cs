@@ -118,23 +118,11 @@ namespace NetworkServerComunication.Tests
         }
 
         [Fact]
-        public void Receive_DeliversFramesLongerThanTheBufferWholeAndEmptyFramesEmpty()
+        public void Receive_DeliversEachFrameWholeAndApartEvenWhenSentTogether()
         {
             server.Listen();
             using var client = Connect();
-            var payload = Enumerable.Range(0, 300).Select(i => (byte)i).ToArray();
-            Write(client, payload);
-            Assert.Equal(payload, Take(received));
-            Write(client, new byte[0]);
-            Assert.Empty(Take(received));
-        }
-
-        [Fact]
-        public void Receive_SplitsFramesWrittenInOneSendIntoSeparateMessages()
-        {
-            server.Listen();
-            using var client = Connect();
-            var frames = new[] { Bytes("one"), new byte[0], Enumerable.Repeat((byte)7, 150).ToArray(), Bytes("two") };
+            var frames = new[] { Bytes("one"), new byte[0], Enumerable.Range(0, 300).Select(i => (byte)i).ToArray(), Bytes("two") };
             Write(client, frames);
             foreach (var frame in frames)
                 Assert.Equal(frame, Take(received));
