@@ -66,11 +66,11 @@ namespace NetworkServerComunication.Tests
         }
 
         // Listen() binds on its own thread: retry until it accepts.
-        Socket Connect(string address = "127.0.0.1")
+        Socket Connect()
         {
             var deadline = DateTime.Now.AddMilliseconds(Wait);
             Socket client;
-            while ((client = TryConnect(address)) == null)
+            while ((client = TryConnect("127.0.0.1")) == null)
             {
                 Assert.True(DateTime.Now < deadline, "the server refused the connection");
                 Thread.Sleep(20);
@@ -95,12 +95,7 @@ namespace NetworkServerComunication.Tests
         static byte[] ReadExactly(Socket client, int count)
         {
             var data = new byte[count];
-            for (int read = 0; read < count; )
-            {
-                int n = client.Receive(data, read, count - read, SocketFlags.None);
-                Assert.NotEqual(0, n);
-                read += n;
-            }
+            new NetworkStream(client).ReadExactly(data);
             return data;
         }
 
@@ -203,7 +198,7 @@ namespace NetworkServerComunication.Tests
             Assert.IsType<FormatException>(Take(errors));
             server.ListenAddress = "127.0.0.1";
             server.Listen();
-            using var client = Connect("127.0.0.1");
+            using var client = Connect();
             Assert.Null(TryConnect("127.0.0.2"));
         }
 
