@@ -39,6 +39,9 @@ namespace NetworkServerComunication
 
             // Memory Stream asociado al cliente  
             public MemoryStream ms = new MemoryStream();
+
+            // Bytes de longitud ya recibidos del StateObject  
+            public int HeaderReceived = 0;
         }
         #endregion
 
@@ -68,7 +71,7 @@ namespace NetworkServerComunication
         #region Server Properties and Members
         private System.IO.TextWriter writer = System.Console.Out;
         private static Thread MainThread;
-        static Hashtable States = new Hashtable();
+        static Hashtable States = Hashtable.Synchronized(new Hashtable());
         private int _Port = 0;  //puerto de escucha
         private bool _CanListen = true;  //indicador de capacidad de escucha de conexiones
         private string _ListenAddress = ""; //dirección de escucha
@@ -242,12 +245,13 @@ namespace NetworkServerComunication
                 writer.WriteLine(System.DateTime.Now.ToString() +" - AcceptCallback() - BeginReceive");
             writer.Flush();
             }
-            catch (SocketException ex)
+            catch (Exception ex)
             {
                 writer.WriteLine(System.DateTime.Now.ToString() +" - AcceptCallback() - Exception: "+ ex.Message);
             writer.Flush();
             if (States.Contains(clientState))
                     States.Remove(clientState);
+                handler.Close();
                 if (OnDisconnect != null)
                     OnDisconnect(this, clientState.EndPoint);
             }
@@ -279,6 +283,7 @@ namespace NetworkServerComunication
                 writer.Flush();
                 if(States.Contains(state))
                 States.Remove(state);
+                handler.Close();
                 if(OnDisconnect!=null)
 					OnDisconnect(this,state.EndPoint);
 				return;
@@ -309,6 +314,22 @@ namespace NetworkServerComunication
                 //Recibe el tamaño total de datos a recibir
                 if (state.TransferSize == 0)
                 {
+                    //Espera a tener los 4 bytes de longitud completos
+                    state.HeaderReceived += NumberOfBytesRead;
+                    if (state.HeaderReceived < 4)
+                    {
+                        try
+                        {
+                            handler.BeginReceive(state.Buffer, state.HeaderReceived, 4 - state.HeaderReceived, 0, new AsyncCallback(ReadCallback), state);
+                        }
+                        catch (Exception ex)
+                        {
+                            if (OnError != null)
+                                OnError(this, ex);
+                        }
+                        return;
+                    }
+                    state.HeaderReceived = 0;
                     state.ms = new MemoryStream();
                    
                     byte[] Lenght = new byte[4];
@@ -376,6 +397,7 @@ namespace NetworkServerComunication
             {
                 if(States.Contains(state))
                 States.Remove(state);
+                handler.Close();
                 if(OnDisconnect!=null)
 					OnDisconnect(this,state.EndPoint);
             }
@@ -421,6 +443,7 @@ namespace NetworkServerComunication
             Array.Copy(Lenght, 0, FinalData, 0, 4);
            
             //Empieza el envio a todos los clientes conectados
+            lock (States.SyncRoot)
             foreach (Socket sckClient in States.Values)
             {
                 sckClient.BeginSend(FinalData, 0, FinalData.Length, SocketFlags.None, new AsyncCallback(SendCallback), sckClient);
@@ -440,6 +463,7 @@ namespace NetworkServerComunication
             Array.Copy(Lenght, 0, FinalData, 0, 4);
 
             //Send a los clientes
+            lock (States.SyncRoot)
             foreach (Socket sckClient in States.Values)
             {
                 sckClient.BeginSend(FinalData, 0, FinalData.Length, SocketFlags.None, new AsyncCallback(SendCallback), sckClient);

@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace NetworkServerComunication.Tests
@@ -104,6 +105,19 @@ namespace NetworkServerComunication.Tests
             return ReadExactly(client, (int)BinaryPrimitives.ReadUInt32LittleEndian(ReadExactly(client, 4)));
         }
 
+        // The server closed the connection: end of stream or a reset.
+        static void AssertClosed(Socket client)
+        {
+            try
+            {
+                Assert.Equal(0, client.Receive(new byte[1]));
+            }
+            catch (SocketException ex)
+            {
+                Assert.Equal(SocketError.ConnectionReset, ex.SocketErrorCode);
+            }
+        }
+
         [Fact]
         public void Connect_RaisesOnConnectWithTheClientsEndPoint()
         {
@@ -125,6 +139,12 @@ namespace NetworkServerComunication.Tests
             Write(client, frames);
             foreach (var frame in frames)
                 Assert.Equal(frame, Take(received));
+            // A length prefix in two pieces: its first byte, sent with the frame before it, is most often read alone.
+            var data = new byte[] { 3, 0, 0, 0, (byte)'u', (byte)'n', (byte)'o', 3, 0, 0, 0, (byte)'d', (byte)'o', (byte)'s' };
+            client.Send(data, 0, 8, SocketFlags.None);
+            Assert.Equal(Bytes("uno"), Take(received));
+            client.Send(data, 8, 6, SocketFlags.None);
+            Assert.Equal(Bytes("dos"), Take(received));
         }
 
         [Fact]
@@ -152,16 +172,34 @@ namespace NetworkServerComunication.Tests
                 Assert.Equal(new byte[] { 1, 2, 3 }, ReadFrame(client));
                 Assert.Equal(Bytes("todos"), ReadFrame(client));
             }
+            // Clients connecting and leaving while broadcasting.
+            var churn = Task.Factory.StartNew(() => { for (int i = 0; i < 50; i++) { Connect().Dispose(); Take(disconnected); } }, TaskCreationOptions.LongRunning);
+            while (!churn.IsCompleted)
+            {
+                server.Broadcast("x");
+                Assert.Equal(Bytes("x"), ReadFrame(first));
+            }
+            churn.Wait();
         }
 
         [Fact]
-        public void Disconnect_RaisesOnDisconnectWithTheClientsEndPoint()
+        public void Disconnect_RaisesOnDisconnectAndClosesTheServersSocket()
         {
+            var states = new BlockingCollection<TCPServer.StateObject>();
+            server.OnDataReceived += (sender, data, state) => states.Add(state);
             server.Listen();
-            var client = ConnectAndGreet();
-            var endPoint = client.LocalEndPoint;
-            client.Close();
+            // End of stream: the server closes its side too.
+            using var client = ConnectAndGreet();
+            client.Shutdown(SocketShutdown.Send);
+            Assert.Equal(client.LocalEndPoint, Take(disconnected));
+            AssertClosed(client);
+            // A reset: the server's socket is closed.
+            var reset = ConnectAndGreet();
+            var endPoint = reset.LocalEndPoint;
+            reset.LingerState = new LingerOption(true, 0);
+            reset.Close();
             Assert.Equal(endPoint, Take(disconnected));
+            Assert.Throws<ObjectDisposedException>(() => states.Last().Socket.Available);
         }
 
         [Fact]
@@ -171,17 +209,8 @@ namespace NetworkServerComunication.Tests
             using var first = ConnectAndGreet();
             using var second = ConnectAndGreet();
             server.Stop();
-            foreach (var client in new[] { first, second })
-            {
-                try
-                {
-                    Assert.Equal(0, client.Receive(new byte[1]));
-                }
-                catch (SocketException ex)
-                {
-                    Assert.Equal(SocketError.ConnectionReset, ex.SocketErrorCode);
-                }
-            }
+            AssertClosed(first);
+            AssertClosed(second);
             var deadline = DateTime.Now.AddMilliseconds(Wait);
             for (Socket late; (late = TryConnect("127.0.0.1")) != null; Thread.Sleep(20))
             {
