@@ -88,9 +88,14 @@ namespace NetworkServerComunication.Tests
             return client;
         }
 
+        static byte[] Frames(params byte[][] frames)
+        {
+            return frames.SelectMany(frame => BitConverter.GetBytes((uint)frame.Length).Concat(frame)).ToArray();
+        }
+
         static void Write(Socket client, params byte[][] frames)
         {
-            client.Send(frames.SelectMany(frame => BitConverter.GetBytes((uint)frame.Length).Concat(frame)).ToArray());
+            client.Send(Frames(frames));
         }
 
         static byte[] ReadExactly(Socket client, int count)
@@ -140,7 +145,7 @@ namespace NetworkServerComunication.Tests
             foreach (var frame in frames)
                 Assert.Equal(frame, Take(received));
             // A length prefix in two pieces: its first byte, sent with the frame before it, is most often read alone.
-            var data = new byte[] { 3, 0, 0, 0, (byte)'u', (byte)'n', (byte)'o', 3, 0, 0, 0, (byte)'d', (byte)'o', (byte)'s' };
+            var data = Frames(Bytes("uno"), Bytes("dos"));
             client.Send(data, 0, 8, SocketFlags.None);
             Assert.Equal(Bytes("uno"), Take(received));
             client.Send(data, 8, 6, SocketFlags.None);
