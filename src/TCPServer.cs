@@ -332,11 +332,7 @@ namespace NetworkServerComunication
                     state.HeaderReceived = 0;
                     state.ms = new MemoryStream();
                    
-                    byte[] Lenght = new byte[4];
-
-                    Array.Copy(state.Buffer, 0, Lenght, 0, 4);
-
-                    state.TransferSize = BitConverter.ToUInt32(Lenght, 0);
+                    state.TransferSize = BitConverter.ToUInt32(state.Buffer, 0);
 
                     //Adapta el buffer para recibir los datos 
                     var NewBuffer = new byte[state.Buffer.Length - 4]; 
@@ -411,7 +407,7 @@ namespace NetworkServerComunication
 
             var FinalData = new byte[Data.Length + 4];
 
-            Array.Copy(Data, 0, FinalData, 4, (int)Data.Length);
+            Array.Copy(Data, 0, FinalData, 4, Data.Length);
             Array.Copy(Lenght, 0, FinalData, 0, 4);
 
             //Envía
