@@ -53,7 +53,7 @@ namespace NetworkServerComunication
         /// <summary>
         /// Delegado de funcion asociada al Evento de datos recibido desde un cliente
         /// </summary>
-        public delegate void OnDataReceivedDelegate(Object Sender, byte[] Data, StateObject clientSocket);
+        public delegate void OnDataReceivedDelegate(Object Sender, byte[] Data, StateObject clientState);
         /// <summary>
         /// Delegado de funcion asociada al Evento de datos enviados hacia cliente.
         /// </summary>
